@@ -34,4 +34,12 @@ internal static class Media
             $"-c:v mpeg4 -g 10 -bf 0 {extraOutput} -y \"{path}\"");
         return path;
     }
+
+    /// <summary>The first video stream's facts as ffprobe reports them (codec_name, width, height, ...).</summary>
+    public static Dictionary<string, string> ProbeVideo(string path) =>
+        Run("ffprobe", "-v error -select_streams v:0 -show_entries " +
+            $"stream=codec_name,width,height,display_aspect_ratio,r_frame_rate -of default=nw=1 \"{path}\"")
+            .Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Select(l => l.Trim().Split('=', 2))
+            .ToDictionary(kv => kv[0], kv => kv[1]);
 }

@@ -1,5 +1,6 @@
 namespace FFmpegGUI_Cutter.Tests;
 
+[Collection("Settings")]
 public class ToolAndSettingsTests
 {
     [Fact]
