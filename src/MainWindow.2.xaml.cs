@@ -103,7 +103,7 @@ private async void BtnExecuteCut_Click(object sender, RoutedEventArgs e)
     // When the audio is replaced, the compatibility check uses the replaced track's codec instead
     // of the original one.
     string effectiveAudioCodec = _replacedAudioPath != null ? _replacedAudioCodec! : _audioCodec!;
-    if (!ValidateContainerCompatibility(resolvedContainerExtension, EffectiveOutputVideoCodec, effectiveAudioCodec, SelectedAudioCodec, hasFilter, isImageSequenceSource: false)) return;
+    if (!ValidateContainerCompatibility(resolvedContainerExtension, EffectiveOutputVideoCodec, effectiveAudioCodec, SelectedAudioCodec, hasFilter)) return;
 
     // 保存先フォルダをコンフィグに記憶
     try

@@ -136,7 +136,7 @@ namespace FFmpegGUI_Cutter
                 var (useAudioFilter, audioFilterString) = BuildAudioFilterString();
                 // videoCopyRequested is false here even when copy was requested, because the cut
                 // path always re-encodes.
-                if (!ValidateContainerCompatibility(outputExt, EffectiveOutputVideoCodec, _audioCodec, SelectedAudioCodec, useAudioFilter, videoCopyRequested: false))
+                if (!ValidateContainerCompatibility(outputExt, EffectiveOutputVideoCodec, _audioCodec, SelectedAudioCodec, useAudioFilter))
                 {
                     return;
                 }
@@ -166,7 +166,7 @@ namespace FFmpegGUI_Cutter
                 IODirectory.CreateDirectory(tempDir);
 
                 double totalDuration = _concatDurations.Sum(); // 全ファイルの総合時間（トリミング前）
-                double totalKeptDuration = keeps.Sum(k => k.end - k.start); // トリミング後の合計再生時間
+                double totalKeptDuration = keeps.Sum(k => k.End - k.Start); // トリミング後の合計再生時間
 
                 PnlLoadingOverlay.Visibility = Visibility.Collapsed;
 
@@ -209,8 +209,8 @@ namespace FFmpegGUI_Cutter
                     for (int kIdx = 0; kIdx < keeps.Count; kIdx++)
                     {
                         var keep = keeps[kIdx];
-                        double kStart = keep.start;
-                        double kEnd = keep.end;
+                        double kStart = keep.Start;
+                        double kEnd = keep.End;
 
                         // Each keep range is cut against each file's place on the joined timeline
                         // (offset plus duration). One keep range that crosses a file boundary
@@ -383,7 +383,7 @@ namespace FFmpegGUI_Cutter
                 if (cancelled)
                 {
                     TryDeleteFile(outputPath);
-                    await CloseProgressDialogAsync("保存処理をキャンセルしました", success: false);
+                    await CloseProgressDialogAsync("保存処理をキャンセルしました", completed: false);
                     MessageBox.Show("保存処理をキャンセルしました。", "キャンセル", MessageBoxButton.OK, MessageBoxImage.Information);
                     TxtStatus.Text = "保存処理をキャンセルしました";
                     return;
@@ -393,7 +393,7 @@ namespace FFmpegGUI_Cutter
                 if (exit == 0 && IOFile.Exists(outputPath))
                 {
                     string commandLog = string.Join(Environment.NewLine, executedCommands);
-                    await CloseProgressDialogAsync("結合が完了しました", success: true);
+                    await CloseProgressDialogAsync("結合が完了しました", completed: true);
                     TxtStatus.Text = "結合完了: " + IOPath.GetFileName(outputPath);
                     // Holding Shift when the run ends adds the ffmpeg commands to the completion
                     // message.
@@ -403,14 +403,14 @@ namespace FFmpegGUI_Cutter
                 }
                 else
                 {
-                    await CloseProgressDialogAsync("エラーが発生しました", success: false);
+                    await CloseProgressDialogAsync("エラーが発生しました", completed: false);
                     MessageBox.Show($"FFmpeg の結合処理中にエラーが発生しました (終了コード: {exit}):\n\n{errorOutput}", "処理エラー", MessageBoxButton.OK, MessageBoxImage.Error);
                     TxtStatus.Text = "結合に失敗しました";
                 }
             }
             catch (Exception ex)
             {
-                await CloseProgressDialogAsync("エラーが発生しました", success: false);
+                await CloseProgressDialogAsync("エラーが発生しました", completed: false);
                 MessageBox.Show("処理中に予期せぬエラーが発生しました:\n" + ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
                 TxtStatus.Text = "エラーが発生しました";
             }
@@ -690,7 +690,7 @@ namespace FFmpegGUI_Cutter
             var psi = new ProcessStartInfo
             {
                 FileName = ffprobePath,
-                Arguments = $"-v error -select_streams v:0,a:0 -show_entries stream=codec_name,codec_type,width,height,avg_frame_rate,sample_rate,channels,channel_layout,pix_fmt,field_order -show_entries format=format_name -of json \"{filePath}\"",
+                Arguments = $"-v error -show_entries stream=codec_name,codec_type,width,height,avg_frame_rate,sample_rate,channels,channel_layout,pix_fmt,field_order -show_entries format=format_name -of json \"{filePath}\"",
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
                 CreateNoWindow = true,
@@ -735,11 +735,12 @@ namespace FFmpegGUI_Cutter
                     info.Width ??= GetJsonInt(stream, "width");
                     info.Height ??= GetJsonInt(stream, "height");
                     info.FrameRate ??= ParseFrameRate(GetJsonString(stream, "avg_frame_rate"));
-                    info.PixelFormat ??= GetJsonString(stream, "pix_fmt");
+                    info.PixFmt ??= GetJsonString(stream, "pix_fmt");
                     info.FieldOrder ??= GetJsonString(stream, "field_order");
                 }
                 else if (string.Equals(type, "audio", StringComparison.OrdinalIgnoreCase))
                 {
+                    info.HasAudio = true;
                     info.AudioCodec ??= codecName;
                     info.SampleRate ??= GetJsonInt(stream, "sample_rate");
                     info.Channels ??= GetJsonInt(stream, "channels");

@@ -284,7 +284,7 @@ namespace FFmpegGUI_Cutter
             {
                 if (!TryResolveConcatPosition(startSec, out int idx, out double posInFile)) return;
                 if (idx != _concatActiveIndex)
-                    SwitchConcatPreviewFile(idx, posInFile, applyWindowToMedia: true);
+                    SwitchConcatPreviewFile(idx, posInFile, resumePlaying: true);
                 // offsetBase returns the position to timeline seconds for the audio, while
                 // startSec becomes the seek position inside the file for the video.
                 offsetBase = _concatOffsets[idx];

@@ -348,7 +348,7 @@ namespace FFmpegGUI_Cutter
             }
             else if (_isFallbackPreviewMode)
             {
-                _ = FetchFallbackSingleFrameAsync(targetSec, updateSliderPosition: true);
+                _ = FetchFallbackSingleFrameAsync(targetSec, immediate: true);
             }
             else
             {
@@ -422,7 +422,7 @@ namespace FFmpegGUI_Cutter
                 }
                 else
                 {
-                    await FetchFallbackSingleFrameAsync(totalSeconds, updateSliderPosition: true);
+                    await FetchFallbackSingleFrameAsync(totalSeconds, immediate: true);
                 }
                 return;
             }
@@ -541,7 +541,7 @@ namespace FFmpegGUI_Cutter
                 }
                 else if (!_isPlaying && _isFallbackPreviewMode)
                 {
-                    _ = FetchFallbackSingleFrameAsync(SliderTimeline.Value, updateSliderPosition: true);
+                    _ = FetchFallbackSingleFrameAsync(SliderTimeline.Value, immediate: true);
                 }
             }
         }
@@ -607,7 +607,7 @@ namespace FFmpegGUI_Cutter
                     SwitchConcatPreviewFile(targetIndex, localPlayerSec, resumePlaying: false);
                     if (_isFallbackPreviewMode)
                     {
-                        if (!_isPlaying) _ = FetchFallbackSingleFrameAsync(newValue, updateSliderPosition: !_isUserDraggingSlider);
+                        if (!_isPlaying) _ = FetchFallbackSingleFrameAsync(newValue, immediate: !_isUserDraggingSlider);
                     }
                     else
                     {
@@ -621,7 +621,7 @@ namespace FFmpegGUI_Cutter
                 if (_isFallbackPreviewMode)
                 {
                     SetFallbackAudioPosition(localPlayerSec);
-                    if (!_isPlaying) _ = FetchFallbackSingleFrameAsync(newValue, updateSliderPosition: !_isUserDraggingSlider);
+                    if (!_isPlaying) _ = FetchFallbackSingleFrameAsync(newValue, immediate: !_isUserDraggingSlider);
                 }
                 else
                 {
@@ -661,7 +661,7 @@ namespace FFmpegGUI_Cutter
             else if (_isFallbackPreviewMode)
             {
                 SetFallbackAudioPosition(newValue);
-                if (!_isPlaying) _ = FetchFallbackSingleFrameAsync(newValue, updateSliderPosition: !_isUserDraggingSlider);
+                if (!_isPlaying) _ = FetchFallbackSingleFrameAsync(newValue, immediate: !_isUserDraggingSlider);
             }
 
             TxtCurrentTime.Text = FormatTime(TimeSpan.FromSeconds(newValue));
@@ -734,7 +734,7 @@ namespace FFmpegGUI_Cutter
                     }
                     else
                     {
-                        _ = FetchFallbackSingleFrameAsync(totalSeconds, updateSliderPosition: true);
+                        _ = FetchFallbackSingleFrameAsync(totalSeconds, immediate: true);
                     }
                     return;
                 }

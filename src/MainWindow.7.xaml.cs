@@ -540,7 +540,7 @@ namespace FFmpegGUI_Cutter
             // Replacement is offered only in normal edit mode with a loaded video whose video
             // codec was probed. If any of these is false, the default look is restored even while
             // an external track is still set.
-            bool enabled = _editMode == EditMode.Normal && !string.IsNullOrEmpty(_currentVideoPath) && _videoCodec != null;
+            bool enabled = _editMode == EditMode.Video && !string.IsNullOrEmpty(_currentVideoPath) && _videoCodec != null;
             BtnReplaceAudio.IsEnabled = enabled;
 
             if (_replacedAudioPath != null && enabled)
@@ -566,7 +566,7 @@ namespace FFmpegGUI_Cutter
 
         private async void BtnReplaceAudio_Click(object sender, RoutedEventArgs e)
         {
-            if (_editMode != EditMode.Normal || string.IsNullOrEmpty(_currentVideoPath)) return;
+            if (_editMode != EditMode.Video || string.IsNullOrEmpty(_currentVideoPath)) return;
 
             var dialog = new Microsoft.Win32.OpenFileDialog
             {

@@ -25,11 +25,13 @@ namespace FFmpegGUI_Cutter {
             public int? Width = null;
             public int? Height = null;
             public string? PixFmt = null;
+            public string? FieldOrder = null;
             public double? FrameRate = null;
             public bool HasAudio = false;
             public string? AudioCodec = null;
             public int? SampleRate = null;
             public int? Channels = null;
+            public string? ChannelLayout = null;
         }
     }
 }

@@ -124,10 +124,10 @@ namespace FFmpegGUI_Cutter
                 {
                     _editMode = EditMode.Audio;
                     // The flag is set around the SelectedIndex change so the selection handler can
-                    // tell this change came from code and not from the user. Index 2 is the audio
+                    // tell this change came from code and not from the user. Index 1 is the audio
                     // mode entry.
                     _isInternalModeChanging = true;
-                    if (CmbEditMode != null) CmbEditMode.SelectedIndex = 2;
+                    if (CmbEditMode != null) CmbEditMode.SelectedIndex = 1;
                     _isInternalModeChanging = false;
                     ApplyEditModeUI();
                 }

@@ -115,7 +115,7 @@ namespace FFmpegGUI_Cutter
 
         private CancellationTokenSource? _fileLoadCts;
 
-        private enum EditMode { Video, Audio }
+        private enum EditMode { Video, Audio, Concat }
         private EditMode _editMode = EditMode.Video;
 
         private bool _concatSwitching;
@@ -253,7 +253,7 @@ namespace FFmpegGUI_Cutter
             if (IsConcatTimelineActive)
             {
                 _skipCooldownTicks = 0;
-                _ = SeekToTimelineSecondsAsync(seconds, continuePlaying: _isPlaying);
+                _ = SeekToTimelineSecondsAsync(seconds, resumePlaying: _isPlaying);
                 TxtCurrentTime.Text = FormatTime(TimeSpan.FromSeconds(seconds));
                 UpdateKeyframeDisplay(seconds);
                 return;
@@ -267,7 +267,7 @@ namespace FFmpegGUI_Cutter
                 if (IsMpegContainerExtension(ext))
                 {
                     _skipCooldownTicks = 0;
-                    ResetPlaybackToBeginning(continuePlaying: _isPlaying);
+                    ResetPlaybackToBeginning(resumePlaying: _isPlaying);
                     TxtCurrentTime.Text = FormatTime(TimeSpan.Zero);
                     UpdateKeyframeDisplay(0);
                     return;

@@ -1170,7 +1170,7 @@ namespace FFmpegGUI_Cutter
             return border;
         }
 
-        private sealed class TestPreviewPlaybackDialog : Window
+        internal sealed class TestPreviewPlaybackDialog : Window
         {
             private readonly string _filePath;
             private readonly double _targetDur;
@@ -1415,7 +1415,7 @@ namespace FFmpegGUI_Cutter
                 }
             }
 
-            private static string FindMpvDllFolder()
+            internal static string FindMpvDllFolder()
             {
                 string baseDir = AppDomain.CurrentDomain.BaseDirectory;
                 // Looks in the FFmpeg subfolder first, then in the application folder. If no DLL
