@@ -188,34 +188,8 @@ namespace FFmpegGUI_Cutter
                 return;
             }
 
-            List<(double Start, double End)> keeps;
-            if (_deletedRanges.Count > 0)
-            {
-                keeps = ComputeKeepRanges();
-            }
-            else if (_startCutSeconds.HasValue || _endCutSeconds.HasValue)
-            {
-                double startS = _startCutSeconds ?? 0.0;
-                double endS = _endCutSeconds ?? _durationSeconds;
-                if (endS <= startS)
-                {
-                    MessageBox.Show("終了点は開始点よりも後ろを指定してください。", "指定エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-                keeps = new List<(double Start, double End)> { (startS, endS) };
-            }
-            else
-            {
-                MessageBox.Show("カットする区間（選択範囲、または削除区間）が設定されていません。", "確認", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            keeps = keeps.Where(k => k.End - k.Start > 0.05).ToList();
-            if (keeps.Count == 0)
-            {
-                MessageBox.Show("出力できる有効な区間がありません。", "確認", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
+            var keeps = GetKeepRangesForExport();
+            if (keeps == null) return;
 
             var saveDialog = CreateAudioSaveDialog(_currentVideoPath, "edited", _audioCodec ?? "", SelectedAudioCodec);
             if (saveDialog.ShowDialog() != true) return;
@@ -245,7 +219,7 @@ namespace FFmpegGUI_Cutter
 
             string tempDir = Path.Combine(Path.GetTempPath(), "ffmpeggui_audio_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(tempDir);
-            double totalKeepSeconds = keeps.Sum(k => k.End - k.Start);
+            double totalKeepSeconds = keeps.Sum(k => k.en - k.st);
 
             try
             {

@@ -48,38 +48,8 @@ private async void BtnExecuteCut_Click(object sender, RoutedEventArgs e)
         return;
     }
 
-    List<(double st, double en)> keeps;
-    if (_deletedRanges.Count > 0)
-    {
-        keeps = ComputeKeepRanges();
-    }
-    else if (_startCutSeconds.HasValue || _endCutSeconds.HasValue)
-    {
-        // A missing start defaults to 0 and a missing end defaults to the full duration. The range
-        // must still be positive.
-        double startS = _startCutSeconds ?? 0.0;
-        double endS = _endCutSeconds ?? _durationSeconds;
-        if (endS <= startS)
-        {
-            MessageBox.Show("終了点は開始点よりも後ろを指定してください。", "指定エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-        keeps = new List<(double st, double en)> { (startS, endS) };
-    }
-    else
-    {
-        MessageBox.Show("カットする区間（選択範囲、または削除区間）が設定されていません。", "確認", MessageBoxButton.OK, MessageBoxImage.Warning);
-        return;
-    }
-
-    // Ranges of 50 ms or shorter are dropped. They would give empty or broken segments. An empty
-    // result stops here before any dialog opens.
-    keeps = keeps.Where(k => k.en - k.st > 0.05).ToList();
-    if (keeps.Count == 0)
-    {
-        MessageBox.Show("出力できる有効な区間がありません。", "確認", MessageBoxButton.OK, MessageBoxImage.Warning);
-        return;
-    }
+    var keeps = GetKeepRangesForExport();
+    if (keeps == null) return;
 
     if (!ValidateCopyCutBoundaryWarning(keeps))
     {
@@ -683,6 +653,47 @@ private async void BtnExecuteCut_Click(object sender, RoutedEventArgs e)
         }
         catch { }
     }
+}
+
+/// <summary>
+/// The ranges an export keeps: the gaps between deleted ranges, else the selection. Null after
+/// telling the user that there is nothing to export.
+/// </summary>
+private List<(double st, double en)>? GetKeepRangesForExport()
+{
+    List<(double st, double en)> keeps;
+    if (_deletedRanges.Count > 0)
+    {
+        keeps = ComputeKeepRanges();
+    }
+    else if (_startCutSeconds.HasValue || _endCutSeconds.HasValue)
+    {
+        // A missing start defaults to 0 and a missing end defaults to the full duration. The range
+        // must still be positive.
+        double startS = _startCutSeconds ?? 0.0;
+        double endS = _endCutSeconds ?? _durationSeconds;
+        if (endS <= startS)
+        {
+            MessageBox.Show("終了点は開始点よりも後ろを指定してください。", "指定エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return null;
+        }
+        keeps = new List<(double st, double en)> { (startS, endS) };
+    }
+    else
+    {
+        MessageBox.Show("カットする区間（選択範囲、または削除区間）が設定されていません。", "確認", MessageBoxButton.OK, MessageBoxImage.Warning);
+        return null;
+    }
+
+    // Ranges of 50 ms or shorter are dropped. They would give empty or broken segments. An empty
+    // result stops here before any dialog opens.
+    keeps = keeps.Where(k => k.en - k.st > 0.05).ToList();
+    if (keeps.Count == 0)
+    {
+        MessageBox.Show("出力できる有効な区間がありません。", "確認", MessageBoxButton.OK, MessageBoxImage.Warning);
+        return null;
+    }
+    return keeps;
 }
     }
 }
