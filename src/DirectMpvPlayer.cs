@@ -130,10 +130,17 @@ namespace FFmpegGUI_Cutter
         private int Command(params string[] args)
         {
             if (!IsInitialized) return -1;
-            // The argument array handed to mpv_command is NULL-terminated.
-            var terminated = new string?[args.Length + 1];
-            Array.Copy(args, terminated, args.Length);
-            return mpv_command(_handle, terminated);
+            // mpv_command takes a NULL-terminated array of UTF-8 strings.
+            var argv = new IntPtr[args.Length + 1];
+            try
+            {
+                for (int i = 0; i < args.Length; i++) argv[i] = Marshal.StringToCoTaskMemUTF8(args[i]);
+                return mpv_command(_handle, argv);
+            }
+            finally
+            {
+                foreach (var ptr in argv) Marshal.FreeCoTaskMem(ptr);
+            }
         }
 
         private void SetProperty(string name, string value)
@@ -158,8 +165,7 @@ namespace FFmpegGUI_Cutter
             [MarshalAs(UnmanagedType.LPUTF8Str)] string name, [MarshalAs(UnmanagedType.LPUTF8Str)] string data);
 
         [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int mpv_command(IntPtr ctx,
-            [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPUTF8Str)] string?[] args);
+        private static extern int mpv_command(IntPtr ctx, IntPtr[] args);
 
         [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]
         private static extern int mpv_set_property_string(IntPtr ctx,

@@ -257,8 +257,6 @@ namespace FFmpegGUI_Cutter
             if (_concatFiles.Count == 0) return;
             TxtStatus.Text = $"結合モード: {_concatFiles.Count} 本（合計 {FormatTime(TimeSpan.FromSeconds(_durationSeconds))}）／ " +
                              string.Join(" → ", _concatFiles.Select(Path.GetFileName));
-            TxtStatus.ToolTip = string.Join("\n", _concatFiles.Select((f, i) =>
-                $"{i + 1}. {Path.GetFileName(f)}  ({FormatTime(TimeSpan.FromSeconds(_concatOffsets.ElementAtOrDefault(i)))} 〜)"));
         }
 
         // ================================================================
