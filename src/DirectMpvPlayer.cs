@@ -91,7 +91,7 @@ namespace FFmpegGUI_Cutter
 
         public void Pause() => SetProperty("pause", "yes");
 
-        public void Stop() => Command("stop");
+        public void Stop() => Unload();
 
         public void Unload()
         {

@@ -65,22 +65,21 @@ namespace FFmpegGUI_Cutter
             return SplitLines(output).Any(l => l == "0");
         }
 
+        /// <summary>先頭 300 フレームのピクチャタイプ（I / P / B）を表示順で返す。</summary>
+        private static async Task<string[]> ProbeFrameTypesAsync(string ffprobePath, string filePath, CancellationToken token) =>
+            SplitLines(await RunFfprobeAsync(ffprobePath,
+                $"-v error -select_streams v:0 -read_intervals %+#300 -show_entries frame=pict_type -of csv=p=0 \"{filePath}\"", token));
+
         /// <summary>先頭 300 フレームの中に B フレームがあれば true。</summary>
-        private async Task<bool> ProbeHasBvopWmvAsync(string ffprobePath, string filePath, CancellationToken token = default)
-        {
-            string output = await RunFfprobeAsync(ffprobePath,
-                $"-v error -select_streams v:0 -read_intervals %+#300 -show_entries frame=pict_type -of csv=p=0 \"{filePath}\"", token);
-            return SplitLines(output).Contains("B");
-        }
+        private async Task<bool> ProbeHasBvopWmvAsync(string ffprobePath, string filePath, CancellationToken token = default) =>
+            (await ProbeFrameTypesAsync(ffprobePath, filePath, token)).Contains("B");
 
         /// <summary>
         /// Open GOP かつ B フレームあり：表示順で I フレームの直前に B フレームがある（次の GOP の I を参照する）。
         /// </summary>
         private async Task<bool> ProbeIsOpenGopAndHasBvopMpegAsync(string ffprobePath, string filePath, CancellationToken token = default)
         {
-            string output = await RunFfprobeAsync(ffprobePath,
-                $"-v error -select_streams v:0 -read_intervals %+#300 -show_entries frame=pict_type -of csv=p=0 \"{filePath}\"", token);
-            string[] types = SplitLines(output);
+            string[] types = await ProbeFrameTypesAsync(ffprobePath, filePath, token);
             for (int i = 1; i < types.Length; i++)
             {
                 if (types[i] == "I" && types[i - 1] == "B") return true;

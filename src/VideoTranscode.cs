@@ -85,13 +85,16 @@ namespace FFmpegGUI_Cutter
 
         public bool IsCopy => Tag == "copy";
 
-        /// <summary>使う ffmpeg エンコーダ。Hardware は GPU スキャンで動作したもの、未スキャンなら null。</summary>
-        public string? Encoder => !IsHardware ? _cpuEncoder : CodecName switch
+        /// <summary>GPU スキャンでこのコーデックに動作したエンコーダとその表示名（未スキャンなら null）。</summary>
+        private (string? Encoder, string? Label) Scanned => CodecName switch
         {
-            "h264" => Settings.GpuScanH264Encoder,
-            "hevc" => Settings.GpuScanH265Encoder,
-            _ => Settings.GpuScanAv1Encoder
+            "h264" => (Settings.GpuScanH264Encoder, Settings.GpuScanH264Label),
+            "hevc" => (Settings.GpuScanH265Encoder, Settings.GpuScanH265Label),
+            _ => (Settings.GpuScanAv1Encoder, Settings.GpuScanAv1Label)
         };
+
+        /// <summary>使う ffmpeg エンコーダ。Hardware は GPU スキャンで動作したもの、未スキャンなら null。</summary>
+        public string? Encoder => IsHardware ? Scanned.Encoder : _cpuEncoder;
 
         public string Label
         {
@@ -99,12 +102,7 @@ namespace FFmpegGUI_Cutter
             {
                 if (IsCopy) return BaseName;
                 if (!IsHardware) return $"{BaseName} (CPU: {_cpuEncoder})";
-                string? gpu = CodecName switch
-                {
-                    "h264" => Settings.GpuScanH264Label,
-                    "hevc" => Settings.GpuScanH265Label,
-                    _ => Settings.GpuScanAv1Label
-                };
+                string? gpu = Scanned.Label;
                 return gpu == null ? $"{BaseName} (Hardware: 未スキャン)" : $"{BaseName} (Hardware: {gpu})";
             }
         }
