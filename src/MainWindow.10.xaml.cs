@@ -62,13 +62,14 @@ namespace FFmpegGUI_Cutter
         {
             string output = await RunFfprobeAsync(ffprobePath,
                 $"-v error -select_streams v -show_entries stream_disposition=attached_pic -of csv=p=0 \"{filePath}\"", token);
-            return SplitLines(output).Any(l => l == "0");
+            return SplitLines(output).Any(l => l.Split(',')[0] == "0");
         }
 
         /// <summary>先頭 300 フレームのピクチャタイプ（I / P / B）を表示順で返す。</summary>
         private static async Task<string[]> ProbeFrameTypesAsync(string ffprobePath, string filePath, CancellationToken token) =>
             SplitLines(await RunFfprobeAsync(ffprobePath,
-                $"-v error -select_streams v:0 -read_intervals %+#300 -show_entries frame=pict_type -of csv=p=0 \"{filePath}\"", token));
+                $"-v error -select_streams v:0 -read_intervals %+#300 -show_entries frame=pict_type -of csv=p=0 \"{filePath}\"", token))
+            .Select(l => l.Split(',')[0]).ToArray();
 
         /// <summary>先頭 300 フレームの中に B フレームがあれば true。</summary>
         private async Task<bool> ProbeHasBvopWmvAsync(string ffprobePath, string filePath, CancellationToken token = default) =>
@@ -90,8 +91,10 @@ namespace FFmpegGUI_Cutter
         private async Task<(int AudioCount, int SubtitleCount)> ProbeTsStreamsAsync(string ffprobePath, string filePath, CancellationToken token = default)
         {
             string output = await RunFfprobeAsync(ffprobePath,
-                $"-v error -show_entries stream=codec_type -of csv=p=0 \"{filePath}\"", token);
-            string[] types = SplitLines(output);
+                $"-v error -show_entries stream=index,codec_type -of csv=p=0 \"{filePath}\"", token);
+            // TS では各ストリームがプログラムの下にもう一度出るので、index ごとに 1 回だけ数える。
+            string[] types = SplitLines(output).Select(l => l.Split(',')).Where(p => p.Length >= 2)
+                .DistinctBy(p => p[0]).Select(p => p[1]).ToArray();
             return (types.Count(t => t == "audio"), types.Count(t => t == "subtitle"));
         }
 

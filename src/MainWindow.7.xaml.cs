@@ -445,11 +445,7 @@ namespace FFmpegGUI_Cutter
                 return await Task.Run(() =>
                 {
                     List<double> keyframes = new();
-                    // Commas are turned into dots before splitting, so a decimal comma in a time
-                    // still parses. Because the csv separator becomes a dot as well, a line like
-                    // 1.5,K_ becomes 1.5.K_. That line then splits into fewer than two parts and
-                    // is skipped. Lines separated by tab or space are unaffected.
-                    string cleanedOutput = output.Trim().Replace(',', '.');
+                    string cleanedOutput = output.Trim();
                     string[] lines = cleanedOutput.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
                     foreach (string line in lines)
@@ -504,9 +500,7 @@ namespace FFmpegGUI_Cutter
                 return await Task.Run(() =>
                 {
                     List<double> keyframes = new();
-                    // Same comma-to-dot rewrite as the packet parser, with the same effect on
-                    // comma-separated lines.
-                    string cleanedOutput = output.Trim().Replace(',', '.');
+                    string cleanedOutput = output.Trim();
                     string[] lines = cleanedOutput.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
                     foreach (string line in lines)
@@ -514,11 +508,12 @@ namespace FFmpegGUI_Cutter
                         string[] parts = line.Split(',', '\t', ' ');
                         if (parts.Length >= 2)
                         {
-                            if (double.TryParse(parts[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double pts))
+                            // ffprobe prints key_frame before pts_time, whatever the order in -show_entries.
+                            if (double.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double pts))
                             {
                                 // key_frame is printed as 1 or 0. true is accepted as well, in any
                                 // case.
-                                if (parts[1] == "1" || parts[1].Equals("true", StringComparison.OrdinalIgnoreCase))
+                                if (parts[0] == "1" || parts[0].Equals("true", StringComparison.OrdinalIgnoreCase))
                                 {
                                     keyframes.Add(pts);
                                 }
