@@ -619,6 +619,10 @@ namespace FFmpegGUI_Cutter
             _concatSwitching = true;
             try { VideoPlayer.Stop(); } catch { }
             VideoPlayer.Source = new Uri(filePath);
+            // As on first load, Play then Pause opens the new source now; otherwise the next
+            // Position or Pause call would reopen it at 0 and lose the pending seek.
+            VideoPlayer.Play();
+            VideoPlayer.Pause();
 
             if (_audioShiftMs != 0)
             {

@@ -432,8 +432,9 @@ namespace FFmpegGUI_Cutter
             // gives up after 50 x 100 ms = 5 s and clears the pending value either way.
             if (index != _concatActiveIndex)
             {
-                _concatPendingSeekTotal = totalSeconds;
+                // The switch drops any pending seek, so the target is parked after it.
                 SwitchConcatPreviewFile(index, local, resumePlaying: resumePlaying);
+                _concatPendingSeekTotal = totalSeconds;
                 for (int i = 0; i < 50 && _concatPendingSeekTotal.HasValue; i++)
                 {
                     await Task.Delay(100);

@@ -627,8 +627,8 @@ namespace FFmpegGUI_Cutter
             {
                 var rango = found.Value;
                 _deletedRanges.Remove(rango);
-                // The removed range is pushed onto the same stack that deletions use, so a later
-                // undo pops it and removes it from the list again.
+                // The removed range is pushed onto the same stack that deletions use. A later undo
+                // pops it, finds it no longer in the list, and puts it back.
                 _cutUndoStack.Push(rango);
                 UpdateCutOverlays();
                 TxtStatus.Text = $"削除区間を解除しました。／削除数: {_deletedRanges.Count}";
@@ -751,8 +751,9 @@ namespace FFmpegGUI_Cutter
         }
 
         /// <summary>
-        /// The first undo only clears a pending selection. Later undos pop deletions. Remove drops
-        /// the first tuple equal to the popped one.
+        /// The first undo only clears a pending selection. Later undos pop deletions and right-click
+        /// removals: Remove drops the first tuple equal to the popped one, and a range no longer in
+        /// the list is restored.
         /// </summary>
         private void BtnUndoCut_Click(object sender, RoutedEventArgs e)
         {
@@ -770,9 +771,14 @@ namespace FFmpegGUI_Cutter
             }
 
             var lastRange = _cutUndoStack.Pop();
-            _deletedRanges.Remove(lastRange);
+            bool restored = !_deletedRanges.Remove(lastRange);
+            if (restored)
+            {
+                _deletedRanges.Add(lastRange);
+                _deletedRanges.Sort((a, b) => a.Start.CompareTo(b.Start));
+            }
             UpdateCutOverlays();
-            TxtStatus.Text = $"直前の削除を取り消しました。／削除数: {_deletedRanges.Count}";
+            TxtStatus.Text = $"{(restored ? "直前の削除区間の解除" : "直前の削除")}を取り消しました。／削除数: {_deletedRanges.Count}";
         }
 
         /// <summary>

@@ -12,12 +12,15 @@ namespace FFmpegGUI_Cutter
         private const int WS_CHILD = 0x40000000;
         private const int WS_VISIBLE = 0x10000000;
         private const int WS_CLIPCHILDREN = 0x02000000;
+        private const int WS_DISABLED = 0x08000000;
 
         public IntPtr Hwnd { get; private set; }
 
         protected override HandleRef BuildWindowCore(HandleRef hwndParent)
         {
-            Hwnd = CreateWindowEx(0, "static", "", WS_CHILD | WS_VISIBLE | WS_CLIPCHILDREN,
+            // 無効化した子ウィンドウ（と mpv がその中に作るウィンドウ）はマウスの宛先判定で無視されるので、
+            // クリック・ホイール・ドロップは WPF のウィンドウに届く。
+            Hwnd = CreateWindowEx(0, "static", "", WS_CHILD | WS_VISIBLE | WS_CLIPCHILDREN | WS_DISABLED,
                 0, 0, 0, 0, hwndParent.Handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
             return new HandleRef(this, Hwnd);
         }
