@@ -104,6 +104,12 @@ private async void BtnExecuteCut_Click(object sender, RoutedEventArgs e)
     Directory.CreateDirectory(tempDir);
 
     var executedCommands = new List<string>();
+    // この中の RunFfmpegAsync 呼び出しは、実行するコマンドを記録してからメソッドの RunFfmpegAsync に渡す
+    System.Threading.Tasks.Task<int> RunFfmpegAsync(string arguments, StringBuilder errorOutput, double progressTotalSeconds, double progressBaseSeconds)
+    {
+        executedCommands.Add("ffmpeg " + arguments);
+        return this.RunFfmpegAsync(arguments, errorOutput, progressTotalSeconds, progressBaseSeconds);
+    }
     double totalKeepSeconds = keeps.Sum(k => k.en - k.st);
 
     try

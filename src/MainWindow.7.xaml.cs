@@ -221,10 +221,11 @@ namespace FFmpegGUI_Cutter
                     {
                         bitrate = parsedBitrate;
                     }
-                    // A missing or zero bitrate becomes 192000. A nonzero bitrate is returned
-                    // whenever a codec line exists, and (null, 0) only when the probe fails or the
-                    // file has no audio stream.
-                    if (bitrate == 0)
+                    // A missing or zero bitrate becomes 192000, and so does a lossless one (PCM's
+                    // 1411200 is more than libopus or libvorbis accept as -b:a). A nonzero bitrate
+                    // is returned whenever a codec line exists, and (null, 0) only when the probe
+                    // fails or the file has no audio stream.
+                    if (bitrate == 0 || IsLosslessAudioCodec(codec))
                     {
                         bitrate = 192000; // default fallback
                     }

@@ -300,7 +300,7 @@ public partial class MainWindow
             ".m4a" or ".aac" => "aac",
             ".ac3" => "ac3",
             ".eac3" => "eac3",
-            ".opus" => "libopus",
+            ".opus" or ".webm" => "libopus",
             ".ogg" or ".oga" => "libvorbis",
             ".flac" => "flac",
             ".wav" => "pcm_s16le",

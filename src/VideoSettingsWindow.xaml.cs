@@ -816,9 +816,8 @@ namespace FFmpegGUI_Cutter
             int cx = ParseClampedInt(TbxContrast.Text, -100, 100, 0);
             int sx = ParseClampedInt(TbxSaturation.Text, -100, 100, 0);
             int gx = ParseClampedInt(TbxGamma.Text, -100, 100, 0);
-            // Colour values are taken from the text boxes, but the deinterlace mode is taken from
-            // the stored settings rather than from the combo box.
-            var currentDeint = _screenSettings.DeinterlaceMode;
+            // Colour values and the deinterlace mode are kept as the フィルタ tab shows them.
+            var currentDeint = ParseDeinterlaceMode(GetSelectedTag(CmbDeinterlaceMode));
 
             _screenSettings = new VideoScreenSettings
             {
@@ -836,8 +835,7 @@ namespace FFmpegGUI_Cutter
 
         private void BtnFilterReset_Click(object sender, RoutedEventArgs e)
         {
-            // Updates both the stored settings and the combo box, because BtnScreenReset_Click
-            // later reads the deinterlace mode from _screenSettings.
+            // Updates both the stored settings and the combo box.
             _screenSettings.DeinterlaceMode = VideoDeinterlaceMode.None;
             SelectComboItemByTag(CmbDeinterlaceMode, DeinterlaceModeTag(VideoDeinterlaceMode.None));
             TbxBrightness.Text = "0";

@@ -85,7 +85,7 @@ namespace FFmpegGUI_Cutter
 
         public bool IsCopy => Tag == "copy";
 
-        /// <summary>GPU スキャンでこのコーデックに動作したエンコーダとその表示名（未スキャンなら null）。</summary>
+        /// <summary>GPU スキャンでこのコーデックに動作したエンコーダとその表示名（未スキャン・未検出なら null）。</summary>
         private (string? Encoder, string? Label) Scanned => CodecName switch
         {
             "h264" => (Settings.GpuScanH264Encoder, Settings.GpuScanH264Label),
@@ -93,7 +93,7 @@ namespace FFmpegGUI_Cutter
             _ => (Settings.GpuScanAv1Encoder, Settings.GpuScanAv1Label)
         };
 
-        /// <summary>使う ffmpeg エンコーダ。Hardware は GPU スキャンで動作したもの、未スキャンなら null。</summary>
+        /// <summary>使う ffmpeg エンコーダ。Hardware は GPU スキャンで動作したもの、未スキャン・未検出なら null。</summary>
         public string? Encoder => IsHardware ? Scanned.Encoder : _cpuEncoder;
 
         public string Label
@@ -103,7 +103,8 @@ namespace FFmpegGUI_Cutter
                 if (IsCopy) return BaseName;
                 if (!IsHardware) return $"{BaseName} (CPU: {_cpuEncoder})";
                 string? gpu = Scanned.Label;
-                return gpu == null ? $"{BaseName} (Hardware: 未スキャン)" : $"{BaseName} (Hardware: {gpu})";
+                if (gpu != null) return $"{BaseName} (Hardware: {gpu})";
+                return Settings.GpuScanDate == null ? $"{BaseName} (Hardware: 未スキャン)" : $"{BaseName} (Hardware: 利用できません)";
             }
         }
 

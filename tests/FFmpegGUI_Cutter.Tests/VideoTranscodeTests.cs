@@ -60,22 +60,27 @@ public class VideoTranscodeTests
     }
 
     [Fact]
-    public void Bitrate_replaces_crf_and_hardware_slots_use_the_scanned_encoder()
+    public void Bitrate_replaces_crf_and_hardware_slots_follow_the_gpu_scan()
     {
         string cpu = VideoTranscode.BuildVideoEncodingArgs(CpuH264, new VideoEncodeSettings { Bitrate = "3500k", Crf = 30 }, false);
         Assert.Contains("-b:v 3500k", cpu);
         Assert.DoesNotContain("-crf", cpu);
 
-        Settings.GpuScanH264Encoder = "h264_nvenc";
+        var hw = VideoTranscode.SlotDefinitions.Single(s => s.Tag == "h264_hw");
+        Assert.EndsWith("(Hardware: 未スキャン)", hw.Label);
+        Settings.GpuScanDate = "2026-12-13 10:00";
         try
         {
-            var hw = VideoTranscode.SlotDefinitions.Single(s => s.Tag == "h264_hw");
+            // A scan that found no H.264 encoder is not shown as unscanned.
+            Assert.EndsWith("(Hardware: 利用できません)", hw.Label);
+            Settings.GpuScanH264Encoder = "h264_nvenc";
             Assert.Equal("-c:v h264_nvenc -preset p6 -rc vbr -cq 28 -b:v 0",
                 VideoTranscode.BuildVideoEncodingArgs(hw, new VideoEncodeSettings { Crf = 28, PresetValue = "p6" }, false));
         }
         finally
         {
             Settings.GpuScanH264Encoder = null;
+            Settings.GpuScanDate = null;
         }
     }
 
