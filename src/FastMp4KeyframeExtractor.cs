@@ -57,8 +57,9 @@ namespace FFmpegGUI_Cutter
                 if (moovBoxStart < 0 || moovSize <= 8)
                     return null;
 
-                // 扫描 moov 内部的 trak 轨道.
-                long moovContentStart = moovBoxStart + 8;
+                // 扫描 moov 内部的 trak 轨道. The scan above stopped just past moov's header, which
+                // is 16 bytes long when it carries a 64-bit size.
+                long moovContentStart = fs.Position;
                 fs.Position = moovContentStart;
                 long moovEnd = Math.Min(fileLen, moovBoxStart + moovSize);
 
@@ -72,7 +73,7 @@ namespace FFmpegGUI_Cutter
                     {
                         // Only the first video track yielding keyframes is used; other traks are
                         // skipped.
-                        var keyframes = TryParseTrak(fs, childStart + 8, childStart + (long)cActualSize);
+                        var keyframes = TryParseTrak(fs, fs.Position, childStart + (long)cActualSize);
                         if (keyframes != null && keyframes.Count > 0)
                             return keyframes;
                     }
@@ -391,8 +392,8 @@ namespace FFmpegGUI_Cutter
 
             size32 = ReadUInt32BE(header, 0);
             type = Encoding.ASCII.GetString(header, 4, 4);
-            // A size of 1 means a 64-bit size follows the type; a size of 0 is returned unchanged
-            // for callers to handle.
+            // A size of 1 means a 64-bit size follows the type. A size under 8 (0 included) cannot
+            // hold the header itself, so it fails; skipping by it would read the same box again.
             actualSize = size32;
 
             if (size32 == 1)
@@ -402,7 +403,7 @@ namespace FFmpegGUI_Cutter
                 actualSize = ReadUInt64BE(ext, 0);
             }
 
-            return true;
+            return (long)actualSize >= 8;
         }
 
         private static uint ReadUInt32BE(byte[] b, int offset)
