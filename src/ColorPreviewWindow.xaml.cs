@@ -357,6 +357,9 @@ namespace FFmpegGUI_Cutter
             try
             {
                 if (!process.Start()) return null;
+                // The banner, stream info and progress on stderr are drained, so a full error
+                // pipe cannot block the converter before it writes the frame.
+                process.BeginErrorReadLine();
 
                 // Cancellation kills the process, which unblocks the synchronous Read below.
                 using var reg = token.Register(() => {

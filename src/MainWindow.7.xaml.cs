@@ -495,6 +495,8 @@ namespace FFmpegGUI_Cutter
                 });
 
                 process.Start();
+                // A damaged stream can fill the error pipe with messages, so it is drained.
+                process.BeginErrorReadLine();
                 string output = await process.StandardOutput.ReadToEndAsync().WaitAsync(token).ConfigureAwait(false);
                 await process.WaitForExitAsync(token).ConfigureAwait(false);
 
