@@ -227,10 +227,9 @@ namespace FFmpegGUI_Cutter
             // 二分探索で現在位置の次のキーフレームを取得
             int idx = _keyframeList.BinarySearch(currentSeconds);
             // BinarySearch returns the complement of the insertion point when there is no exact
-            // match. insertIdx + 1 therefore skips one keyframe: with keyframes [0,2,4] and a
-            // position of 2 it picks 4, and with a position of 1 it also picks 4.
-            int insertIdx = idx >= 0 ? idx : ~idx;
-            int nextIndex = insertIdx + 1;
+            // match, and that point already is the next keyframe: with keyframes [0,2,4] a
+            // position of 2 picks 4, and a position of 1 picks 2.
+            int nextIndex = idx >= 0 ? idx + 1 : ~idx;
             if (nextIndex >= _keyframeList.Count) return;
 
             double nextKf = _keyframeList[nextIndex];
@@ -298,6 +297,7 @@ namespace FFmpegGUI_Cutter
 
             _ = Task.Run(async () =>
             {
+                Process? proc = null;
                 try
                 {
                     double targetFps = GetTargetFps(); // 動的FPS
@@ -317,7 +317,7 @@ namespace FFmpegGUI_Cutter
                         CreateNoWindow = true
                     };
 
-                    var proc = new Process { StartInfo = psi };
+                    proc = new Process { StartInfo = psi };
                     _playbackProcess = proc;
 
                     proc.ErrorDataReceived += (s, e) => { };
@@ -427,13 +427,12 @@ namespace FFmpegGUI_Cutter
                 catch { }
                 finally
                 {
-                    // After a natural end the process object is kept here, and
-                    // StopFallbackPlaybackStream later kills it and clears it.
-                    if (token.IsCancellationRequested)
-                    {
-                        try { _playbackProcess?.Kill(); _playbackProcess?.Dispose(); } catch { }
-                        _playbackProcess = null;
-                    }
+                    // Only this worker's own process is killed and disposed, and the shared field
+                    // is cleared only while it still holds that process, so a stream started in
+                    // the meantime keeps running.
+                    try { if (proc != null && !proc.HasExited) proc.Kill(); } catch { }
+                    proc?.Dispose();
+                    Interlocked.CompareExchange(ref _playbackProcess, null, proc);
                 }
             }, token);
         }
@@ -559,13 +558,19 @@ namespace FFmpegGUI_Cutter
 
                 using (var proc = new Process { StartInfo = psi })
                 {
+                    // A newer extraction cancels this one by killing the converter; the wait below
+                    // then ends, and the partial WAV is deleted in the else branch.
+                    using var reg = token.Register(() =>
+                    {
+                        try { if (!proc.HasExited) proc.Kill(true); } catch { }
+                    });
                     proc.Start();
                     proc.BeginErrorReadLine();
-                    await proc.WaitForExitAsync(token);
+                    await proc.WaitForExitAsync();
 
                     // Files of 1024 bytes or less are treated as having no audio, since a WAV
                     // header with no samples is about that size.
-                    if (proc.ExitCode == 0 && File.Exists(tempWav) && new FileInfo(tempWav).Length > 1024)
+                    if (!token.IsCancellationRequested && proc.ExitCode == 0 && File.Exists(tempWav) && new FileInfo(tempWav).Length > 1024)
                     {
                         _fallbackAudioPath = tempWav;
                         _fallbackHasAudio = true;
