@@ -242,12 +242,6 @@ namespace FFmpegGUI_Cutter
                 {
                     if (token.IsCancellationRequested) return;
 
-                    // The path is added before its duration is probed. If cancellation happens
-                    // between the two, _concatFiles gets ahead of the offset and duration lists,
-                    // and TryResolveConcatPosition will refuse to resolve positions until the next
-                    // reset.
-                    _concatFiles.Add(candidate);
-
                     double fileDuration = await ProbeDurationAsync(ffprobePath, candidate, token);
                     if (token.IsCancellationRequested) return;
 
@@ -262,10 +256,11 @@ namespace FFmpegGUI_Cutter
 
                     // Each file starts where the previous one ends, so offsets are running sums of
                     // durations; for example, durations 10.0 and 12.5 give offsets 0, 10.0 and
-                    // 22.5. This depends on _concatOffsets and _concatDurations always being
-                    // appended together.
+                    // 22.5. This depends on _concatFiles, _concatOffsets and _concatDurations always
+                    // being appended together, after the probes, so a cancelled probe adds none.
                     double fileOffset = _concatOffsets.Count > 0 ? _concatOffsets[_concatOffsets.Count - 1] + _concatDurations[_concatDurations.Count - 1] : 0;
 
+                    _concatFiles.Add(candidate);
                     _concatDurations.Add(fileDuration);
                     _concatOffsets.Add(fileOffset);
 
