@@ -1115,8 +1115,8 @@ namespace FFmpegGUI_Cutter
         private void BtnOk_Click(object sender, RoutedEventArgs e)
         {
             // With no usable canvas the dialog returns false, so the caller keeps its previous
-            // crop values.
-            if (_origWidth <= 0 || _origHeight <= 0 || CropCanvas.Width <= 0 || CropCanvas.Height <= 0)
+            // crop values. The canvas size is NaN until a frame has been decoded, hence !(x > 0).
+            if (_origWidth <= 0 || _origHeight <= 0 || !(CropCanvas.Width > 0) || !(CropCanvas.Height > 0))
             {
                 this.DialogResult = false;
                 this.Close();
