@@ -305,6 +305,10 @@ public partial class MainWindow
             ".flac" => "flac",
             ".wav" => "pcm_s16le",
             ".wma" => "wmav2",
+            // ffmpeg's DTS and TrueHD encoders are experimental, so each brings the -strict -2
+            // that enables it.
+            ".dts" => "dca -strict -2",
+            ".thd" => "truehd -strict -2",
             _ => "aac"
         };
     }
